@@ -39,7 +39,8 @@ public static class EnvironmentEndpoints
             if (env == null) return Results.NotFound(null);
             
             // Mutually exclusive activation
-            await db.Environments.ExecuteUpdateAsync(s => s.SetProperty(e => e.IsActive, false));
+            // The chosen one is left out, so re-activating it is not lost to change tracking.
+            await db.Environments.Where(e => e.Id != id).ExecuteUpdateAsync(s => s.SetProperty(e => e.IsActive, false));
             env.IsActive = true;
             await db.SaveChangesAsync();
             return Results.Ok(env);

@@ -297,7 +297,11 @@ public class ProxyService
             };
         }
 
-        return new HttpClient(handler);
+        var client = new HttpClient(handler);
+        // Default headers go out only where the request has no value of its own.
+        if (dto.SendNoCacheHeader)
+            client.DefaultRequestHeaders.CacheControl = new() { NoCache = true };
+        return client;
     }
 
     private static HttpRequestMessage CreateRequestMessage(
