@@ -33,7 +33,6 @@ public static class AuthApplier
                 break;
             case "apikey":
                 var key = Field(a, "key");
-                if (key == "") break;
                 if (Field(a, "in") == "query")
                     url += (url.Contains('?') ? "&" : "?") +
                            Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(Field(a, "value"));
