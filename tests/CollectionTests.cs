@@ -54,11 +54,13 @@ public class CollectionTests
         Assert.Equal("[{\"key\":\"X\"}]", renamed.Str("headersJson"));
         Assert.True(renamed.GetProperty("inheritAuth").GetBoolean());
 
-        var patch = (object parentId) => c.PatchAsJsonAsync($"/api/collections/{a}", new { name = "A2", parentId });
+        var patch = (object parentId) => c.PatchAsJsonAsync($"/api/collections/{a}", new { parentId });
         Assert.Equal(HttpStatusCode.BadRequest, (await patch(a)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await patch(b)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await patch(Guid.NewGuid())).StatusCode);
-        Assert.Equal(other, (await (await patch(other)).Json()).Str("parentId"));
+        var moved = await (await patch(other)).Json();
+        Assert.Equal(other, moved.Str("parentId"));
+        Assert.Equal("A2", moved.Str("name"));
         Assert.Equal("", (await (await patch(Guid.Empty)).Json()).Str("parentId"));
     }
 

@@ -75,9 +75,9 @@ public static class CollectionEndpoints
                 col.ParentId = null; // sentinel to move to root
             }
 
-            col.Name               = patch.Name;
-            // For these settings, a null field in the patch keeps the stored value, so a client
-            // can send only the fields it changes.
+            // A null field in the patch keeps the stored value, so a client can send only the
+            // fields it changes.
+            col.Name               = patch.Name               ?? col.Name;
             col.HeadersJson        = patch.HeadersJson        ?? col.HeadersJson;
             col.QueryParamsJson    = patch.QueryParamsJson    ?? col.QueryParamsJson;
             col.AuthJson           = patch.AuthJson           ?? col.AuthJson;

@@ -212,6 +212,9 @@ public class ProxyService
             return BuildDto(initial, text, sw.ElapsedMilliseconds, null, truncated, actualSize);
         }
 
+        // The challenge has been read; releasing the 401 frees its connection.
+        initial.Dispose();
+
         // Build Authorization header
         var challenge = AuthApplier.ParseDigestChallenge(wwwAuth);
         var uri = new Uri(dto.Url);
