@@ -36,7 +36,7 @@ public class ProxyService
             response = await httpClient.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead, ct);
         } catch (Exception ex) {
             var msg = ex.InnerException?.Message ?? ex.Message;
-            return Results.Problem(msg, statusCode: 502);
+            return Results.Problem(msg, statusCode: StatusCodes.Status502BadGateway);
         }
 
         // When the response has no content type, the download is served as generic binary.
