@@ -20,10 +20,7 @@ public static class ProxyEndpoints
         .WithSummary("Proxy an HTTP request to any target URL");
 
         group.MapPost("/download", async (SendRequestDto dto, ProxyService proxy, CancellationToken ct) =>
-        {
-            var result = await proxy.DownloadStreamAsync(dto, ct);
-            return result;
-        })
+            await proxy.DownloadStreamAsync(dto, ct))
         .WithName("DownloadResponse")
         .WithSummary("Proxy an HTTP request and stream the raw response body as a file download");
     }
