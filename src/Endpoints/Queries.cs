@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace Picofetch.Api.Endpoints;
 
-public record CapturedResponse<T>(bool Success, T? Context);
+public record CapturedResponse<T>(bool Success, T? Value);
 
 public static class Queries
 {
@@ -15,14 +15,14 @@ public static class Queries
 
     /// <summary>
     /// Reads the body as JSON of T with snake_case names. A body that is not JSON of that shape
-    /// gives Success false and no Context.
+    /// gives Success false and no Value.
     /// </summary>
     public static async Task<CapturedResponse<T>> CaptureHttpResponse<T>(HttpResponseMessage response)
     {
         try
         {
-            var context = await response.Content.ReadFromJsonAsync<T>(_jsonOpts);
-            return new CapturedResponse<T>(context is not null, context);
+            var value = await response.Content.ReadFromJsonAsync<T>(_jsonOpts);
+            return new CapturedResponse<T>(value is not null, value);
         }
         catch (JsonException)
         {

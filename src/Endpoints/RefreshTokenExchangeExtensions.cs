@@ -32,7 +32,7 @@ public static class RefreshTokenExchangeExtensions
 
                 var result = await Queries.CaptureHttpResponse<RefreshResponse>(response);
 
-                return !result.Success ? TypedResults.InternalServerError() : TypedResults.Json(result.Context!);
+                return !result.Success ? TypedResults.InternalServerError() : TypedResults.Json(result.Value!);
             });
 
             return app;
